@@ -153,9 +153,7 @@ class ConvertStyle {
                     // not be found here.
                     string edge = String.Format("{0}\\wallside{1}b.jpg", outputDirectory, i);
                     string wall = String.Format("{0}\\wallside{1}a.jpg", outputDirectory, i);
-                    // This path is walltop0.jpg, while ProcessWalltop writes "Walltop0". That only
-                    // resolves on a case-insensitive file system such as Windows.
-                    string corner = String.Format("{0}\\walltop0.jpg", outputDirectory);
+                    string corner = String.Format("{0}\\Walltop0.jpg", outputDirectory);
 
                     // With /panorama=(1,...) the three images are joined side by side into one
                     // strip. The four strips are then stacked with /panorama=(2,...) into
@@ -204,7 +202,7 @@ class ConvertStyle {
                     {
                         try
                         {
-                            File.Move(fileInfo.FullName, outputDirectory + @"\WallSide0.jpg", true);
+                            File.Move(fileInfo.FullName, outputDirectory + Path.DirectorySeparatorChar + "WallSide0.jpg", true);
                             requiredTextures.Remove(requiredWallSideTexture);
                         }
                         catch (Exception e)
@@ -247,7 +245,7 @@ class ConvertStyle {
 
                 try
                 {
-                    File.WriteAllText(outputDirectory + @"\desc.txt", desc);
+                    File.WriteAllText(outputDirectory + Path.DirectorySeparatorChar + "desc.txt", desc);
                     Logfile.LogInfo("Created desc.txt");
                 }
                 catch (Exception e)
@@ -295,9 +293,8 @@ class ConvertStyle {
                     p = "";
                 }
 
-                // Forward slashes become backslashes because the command strings build paths with
-                // '\'.
-                inputDirectory = (p + args[a]).Replace("/", @"\");
+                // Forward slashes become the platform's directory separator.
+                inputDirectory = (p + args[a]).Replace('/', Path.DirectorySeparatorChar);
 
                 if (!Directory.Exists(inputDirectory))
                 {
@@ -309,7 +306,7 @@ class ConvertStyle {
                     p = "";
                 }
 
-                outputDirectory = (p + args[a + 1]).Replace("/", @"\");
+                outputDirectory = (p + args[a + 1]).Replace('/', Path.DirectorySeparatorChar);
 
                 if (!Directory.Exists(outputDirectory))
                 {
@@ -380,18 +377,19 @@ class ConvertStyle {
 
     static void Goodbye()
     {
-        if (Logfile.GetErrorCount() == 0)
+        int errorCount = Logfile.GetErrorCount();
+        if (errorCount == 0)
         {
             Logfile.LogInfo("Stinky and Loof in Wonderland: ConvertStyle completed normally");
         }
         else
         {
-            Logfile.LogError("Stinky and Loof in Wonderland: ConvertStyle completed with {0} errors", Logfile.GetErrorCount());
+            Logfile.LogError("Stinky and Loof in Wonderland: ConvertStyle completed with {0} errors", errorCount);
         }
         Logfile.Close();
 
         // The exit code equals the number of errors, so 0 means success to the build.
-        System.Environment.Exit(Logfile.GetErrorCount());
+        System.Environment.Exit(errorCount);
     }
 
     static void ProcessBreak(FileInfo fileInfo)
@@ -486,9 +484,10 @@ class ConvertStyle {
 
         Process proc = new Process();
 
-        // The whole command line is put in FileName with no separate Arguments. This relies on how
-        // Process splits a quoted executable path from the rest.
-        proc.StartInfo.FileName = command;
+        // The executable goes in FileName, and the command after its quoted path and a space in
+        // Arguments.
+        proc.StartInfo.FileName = irfanview;
+        proc.StartInfo.Arguments = command.Substring(irfanview.Length + 3);
         proc.StartInfo.CreateNoWindow = true;
         proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
         proc.StartInfo.UseShellExecute = false;
