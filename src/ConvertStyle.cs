@@ -420,9 +420,8 @@ class ConvertStyle {
         // Wallsides are rotated right, while breaks, floors and walltops are rotated left.
         string outputFile = "wallside" + (instance - 1) + subtype;
         
-        // Instances above 3 would overflow the four-element atlas arrays only from index 4 on.
-        // Instance 0 (an explicit "0" in the name) still reaches index -1 and throws.
-        if (instance > 3)
+        // Instance 0 (an explicit "0" in the name) and instances above 3 are rejected.
+        if (instance < 1 || instance > 3)
         {
             Logfile.LogError("Ignoring {0} with invalid instance number {1}", fileInfo.Name, instance);
             return;

@@ -122,6 +122,11 @@ public class ConvertStyleTests : IDisposable
         Assert.Contains("Unable to create Wallatlas0 as side B is missing", output);
         Assert.DoesNotContain("WallAtlas0.jpg", OutputFiles("out"));
         Assert.Equal(Regex.Matches(output, @"^CONV\d{3}E", RegexOptions.Multiline).Count - 1, code);
+
+        File.Move(Path.Combine(input, "icewallside1a.jpg"), Path.Combine(input, "icewallside0a.jpg"));
+        var (zeroCode, zeroOutput) = Run(input, Path.Combine(work, "zero"));
+        Assert.Equal(1, zeroCode);
+        Assert.Contains("Ignoring icewallside0a.jpg with invalid instance number 0", zeroOutput);
     }
 
     [Fact]
