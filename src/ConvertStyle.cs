@@ -22,7 +22,7 @@ class ConvertStyle {
     /// <summary>
     /// Arguments: executable, input directory, input file name, rotate switch, output directory,
     /// output base name, and the extension with its period. For example, "Floor0" plus ".jpg" gives
-    /// Floor0.jpg.
+    /// Floor0.jpg. Wallsides and the walltop are always written as .jpg, as the atlases read them.
     /// </summary>
     static readonly string commandString = @"""{0}"" ""{1}\{2}"" /resize=(256,256) {3} /convert ""{4}\{5}{6}""";
 
@@ -149,8 +149,7 @@ class ConvertStyle {
                 if (wallAtlasSideA[i] && wallAtlasSideB[i])
                 {
                     // These names must match what ProcessWallside writes: "wallside" +
-                    // (instance-1) + subtype. They assume a .jpg extension, so a PNG source would
-                    // not be found here.
+                    // (instance-1) + subtype + ".jpg".
                     string edge = String.Format("{0}\\wallside{1}b.jpg", outputDirectory, i);
                     string wall = String.Format("{0}\\wallside{1}a.jpg", outputDirectory, i);
                     string corner = String.Format("{0}\\Walltop0.jpg", outputDirectory);
@@ -469,7 +468,7 @@ class ConvertStyle {
 
         if (command == null)
         {
-            command = String.Format(commandString, irfanview, inputDirectory, fileInfo.Name, iviewCommand, outputDirectory, outputFile, imageType);
+            command = String.Format(commandString, irfanview, inputDirectory, fileInfo.Name, iviewCommand, outputDirectory, outputFile, (type == "wallside" || type == "walltop") ? ".jpg" : imageType);
         }
         else
         {

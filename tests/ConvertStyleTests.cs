@@ -25,14 +25,14 @@ public class ConvertStyleTests : IDisposable
 
     public void Dispose() => Directory.Delete(work, true);
 
-    /// <summary>Makes the folder under the working folder with a 300×200 .jpg for each name.</summary>
+    /// <summary>Makes the folder under the working folder with a 300×200 image for each name, .jpg unless it has an extension.</summary>
     string Textures(string folder, params string[] names)
     {
         string directory = Path.Combine(work, folder);
         Directory.CreateDirectory(directory);
         foreach (string name in names)
         {
-            Process.Start("convert", new[] { "-size", "300x200", "xc:gray", Path.Combine(directory, name + ".jpg") }).WaitForExit();
+            Process.Start("convert", new[] { "-size", "300x200", "xc:gray", Path.Combine(directory, Path.HasExtension(name) ? name : name + ".jpg") }).WaitForExit();
         }
         return directory;
     }
@@ -78,6 +78,10 @@ public class ConvertStyleTests : IDisposable
             "WallSide0.jpg", "Walltop0.jpg", "desc.txt" }, OutputFiles("out"));
         Assert.Equal(output, File.ReadAllText(Path.Combine(work, "logfile.txt")));
         Assert.All(output.TrimEnd().Split('\n'), line => Assert.Matches(@"^CONV\d{3}[IWE] ", line));
+
+        string png = Textures("png", IceRequired.Select(name => name + ".png").ToArray());
+        Assert.Equal(0, Run(png, Path.Combine(work, "fromPng")).Code);
+        Assert.Equal(new[] { "Breakaway0.png", "Floor0.png", "WallAtlas0.jpg", "WallSide0.jpg", "Walltop0.jpg" }, OutputFiles("fromPng"));
     }
 
     [Fact]
