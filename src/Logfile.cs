@@ -39,10 +39,10 @@ class Logfile
 
     /// <summary>
     /// An unnumbered variant that does not count toward errors. It is used to pass converter output
-    /// through.
+    /// through, so a message without arguments is written as it is.
     /// </summary>
     internal static void Write(string msg, params object[] args) {
-        string logString = string.Format(msg, args);
+        string logString = args.Length == 0 ? msg : string.Format(msg, args);
         Console.WriteLine(logString);
         logfile.WriteLine(logString);
     }

@@ -157,6 +157,19 @@ public class ConvertStyleTests : IDisposable
     }
 
     [Fact]
+    public void ConverterOutputIsPassedThroughAsItIs()
+    {
+        string input = Textures("in", "icefloor1");
+        environment["IRFANVIEW_HOME"] = Path.Combine(work, "converter");
+        File.WriteAllText(environment["IRFANVIEW_HOME"], "#!/bin/sh\necho 'done {1}'\n");
+        File.SetUnixFileMode(environment["IRFANVIEW_HOME"], UnixFileMode.UserRead | UnixFileMode.UserExecute);
+
+        var (_, output) = Run(input, Path.Combine(work, "out"));
+
+        Assert.Contains("\ndone {1}\n", output);
+    }
+
+    [Fact]
     public void ArgumentAndSettingErrorsAreReportedTogether()
     {
         string missing = Path.Combine(work, "missing");
