@@ -235,7 +235,7 @@ class ConvertStyle {
             {
                 // If the text already contains an <en-US>…</en-US> block it is written unchanged.
                 // Otherwise it is wrapped in that block.
-                Regex xmlEx = new Regex("<en-US>.*</en-US>", RegexOptions.IgnoreCase);
+                Regex xmlEx = new Regex("<en-US>.*</en-US>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
                 if (!xmlEx.Match(desc).Success)
                 {
@@ -480,7 +480,7 @@ class ConvertStyle {
             Logfile.LogInfo("Running: {0}", command);
         }
 
-        Process proc = new Process();
+        using Process proc = new Process();
 
         // The executable goes in FileName, and the command after its quoted path and a space in
         // Arguments.
